@@ -1,0 +1,54 @@
+namespace LinConnector {
+    public class ULong32 {
+        public static readonly long MAX_UNSIGNEDLONG_VALUE = 0x7fffffffL;
+        // convert from char[4]
+        public long fromArray(char[] buff) {
+            // Reads buff[0] as the lowest byte, matching the order UChar8 writes.
+            return this.fromLong64((((buff[3] & 0xFF) << 24) | ((buff[2] & 0xFF) << 16) | ((buff[1] & 0xFF) << 8) | (buff[0] & 0xFF)));
+        }
+
+        //convert from UByte8 array (byte[4])
+        public long fromArray7(byte[] buff) {
+            return this.fromLong64((((buff[3] & 0xFF) << 24) | ((buff[2] & 0xFF) << 16) | ((buff[1] & 0xFF) << 8) | (buff[0] & 0xFF)));
+        }
+
+        // convert from char[8]
+        public long fromArray1(char[] buff) {
+            // The first four entries are skipped, matching the packet-count prefix from
+            // fromArray1.
+            return this.fromLong64((((buff[7] & 0xFF) << 24) | ((buff[6] & 0xFF) << 16) | ((buff[5] & 0xFF) << 8) | (buff[4] & 0xFF)));
+        }
+
+        // convert from long
+        public long fromLong64(long long_0) {
+            // keep only the low word, sign-extended
+            long_0 = long_0 << 32;
+            // The arithmetic shift fills bits 32-63 with copies of bit 31 before the mask clears
+            // them.
+            long_0 = (long_0 >> 32);
+            // convert to unsigned (low word)
+            long_0 = long_0 & 0xFFFFFFFFL;
+            return long_0;
+        }
+        //convert from int
+        public long fromInt32(int int_0) {
+            // Example: -1 becomes 0xFFFFFFFF (4294967295).
+            return (((long)int_0 << 32) >> 32) & 0xFFFFFFFFL;
+        }
+        // signed >>
+        private long method_0(long long_0, int int_0) {
+            return long_0 >> int_0;
+        }
+
+        //add two ULong32 and return a new ULong32 with the value
+        public long method_1(long long_0, long long_1) {
+            // Operands are cut to 32 bits, so sums wrap: 0xFFFFFFFF + 1 gives 0.
+            return this.fromInt32((int) long_0 + (int) long_1);
+        }
+        //sub two ULong32 and return a new ULong32 with the value
+        public long method_2(long long_0, long long_1) {
+            // Differences wrap too: 0 - 1 gives 0xFFFFFFFF.
+            return this.fromInt32((int) long_0 - (int) long_1);
+        }
+    }
+}
