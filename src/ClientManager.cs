@@ -207,7 +207,7 @@ public class ClientManager : MonoBehaviour
         UIManager.SetDetail("Cleaning...", 2);
 
         // mark the file as done
-        using (StreamWriter sw = File.CreateText(Path.GetDirectoryName(_fileQueue[_filePosition].GetExtractedPath()) + "\\" + _fileQueue[_filePosition].GetBaseName() + "_DONE" + _fileQueue[_filePosition].GetExtension()))
+        using (StreamWriter sw = File.CreateText(Path.Combine(Path.GetDirectoryName(_fileQueue[_filePosition].GetExtractedPath()), _fileQueue[_filePosition].GetBaseName() + "_DONE" + _fileQueue[_filePosition].GetExtension())))
         {
             sw.WriteLine("DONE");
         }

@@ -57,6 +57,8 @@ public class ConnUpdateManager : MonoBehaviour
         if (!_isUpdateFinished && _isDownloadStarted && _queueDownloader.IsQueueFinished())
         {
             _isUpdateFinished = true;
+            VersionManager.GetInstance().SetConnVersion(_latestVersion);
+            OnUpdateFinish.Invoke();
             DoSelfUpdate();
             
         }

@@ -56,17 +56,17 @@ public class VersionManager : MonoBehaviour
 
     public void SetUpdateVersion(string value)
     {
-        SetVersionFile(FilePathUtil.GetFilePath("vhd1"), value);
+        SetVersionFile(FilePathUtil.GetLocalFile("vhd1"), value);
     }
 
     public void SetConnVersion(string value)
     {
-        SetVersionFile(FilePathUtil.GetFilePath("vhd2"), value);
+        SetVersionFile(FilePathUtil.GetLocalFile("vhd2"), value);
     }
 
     public void SetClientVersion(string value)
     {
-        SetVersionFile(FilePathUtil.GetFilePath("vhd3"), value);
+        SetVersionFile(FilePathUtil.GetLocalFile("vhd3"), value);
     }
 
     private void CreateVersionFile(string path)

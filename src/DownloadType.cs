@@ -1,0 +1,8 @@
+/// <summary>
+/// DownloadType. What a FileDownload is fetched for.
+/// </summary>
+public enum DownloadType
+{
+    None,
+    ClientInstall
+}

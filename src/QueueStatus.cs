@@ -1,0 +1,9 @@
+/// <summary>
+/// QueueStatus. State of QueueDownloader and QueueExtractor; NoFilesAdded is the default.
+/// </summary>
+public enum QueueStatus
+{
+    NoFilesAdded,
+    WaitingForFiles,
+    FileStarted
+}
