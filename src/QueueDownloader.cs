@@ -222,6 +222,7 @@ public class QueueDownloader : MonoBehaviour
     {
         Debug.Log("Waiting for " + time + " seconds...");
         yield return new WaitForSeconds(time);
+        _isWaiting = false;
         _waitingFinished = true;
     }
 
