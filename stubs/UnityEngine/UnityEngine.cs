@@ -29,7 +29,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         public string name;
         public Transform transform;
-        public bool activeSelf = true;
 
         public GameObject(string name)
         {
@@ -59,7 +58,6 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
-            activeSelf = value;
             Debug.Log(name + (value ? " shown" : " hidden"));
         }
     }
@@ -103,8 +101,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : Attribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     public class WaitForSeconds

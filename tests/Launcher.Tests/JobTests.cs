@@ -207,7 +207,7 @@ public class JobTests : IClassFixture<UpdateServerFixture>
         matching.SetFolder("other");
         right.SetDownloadFolder("other");
         right.AddLinkToDownload(new[] { matching });
-        for (int frame = 0; frame < 600 && wrong._totalFiles < 2; frame++) PlayerLoop.Play(1);
+        for (int frame = 0; frame < 600 && (wrong._totalFiles < 2 || !right.IsQueueFinished()); frame++) PlayerLoop.Play(1);
 
         Assert.Equal(2, wrong._totalFiles);
         Assert.False(wrong.IsQueueFinished());
