@@ -39,7 +39,9 @@ public class ClientManager : MonoBehaviour
 
     public void BeginClientInstaller()
     {
-        // Only sets the state; the version check begins on the next Update.
+        // Starts the queue over and sets the state; the version check begins on the next Update.
+        _fileQueue = null;
+        _filePosition = -1;
         SetStatus(ClientStatus.BeginCheckVersion);
     }
 
@@ -53,6 +55,8 @@ public class ClientManager : MonoBehaviour
 
     private void Start()
     {
+        _instance = this;
+
         // Both queue components must be on this GameObject. They are configured here before
         // BeginClientInstaller can move past WaitingToBegin.
         _queueDownloader = gameObject.GetComponent(typeof(QueueDownloader)) as QueueDownloader;
@@ -234,7 +238,7 @@ public class ClientManager : MonoBehaviour
 
     private System.Collections.IEnumerator GetInstallQueue(WWWForm form)
     {
-        UnityWebRequest www = UnityWebRequest.Post(_apiUpdateUrl, form);
+        using UnityWebRequest www = UnityWebRequest.Post(_apiUpdateUrl, form);
         // Update keeps running while the request is pending, but CheckingVersion does nothing
         // there.
         yield return www.SendWebRequest();

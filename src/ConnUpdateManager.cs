@@ -27,7 +27,7 @@ public class ConnUpdateManager : MonoBehaviour
     private bool _isDownloadStarted = false;
     private bool _isUpdateFinished = false;
 
-    public string _apiUpdateUrl = "http://update.example/v5/checkversion.php";
+    public string _apiUpdateUrl = "https://update.example/v5/checkversion.php";
     public string _updateFile = "connupdate.zip";
     public string _selfUpdateExe = "UpdateConn.exe";
     public string _selfUpdateBat = "UpdateConn.bat";
@@ -43,6 +43,7 @@ public class ConnUpdateManager : MonoBehaviour
 
     void Start()
     {
+        _instance = this;
         _queueDownloader = gameObject.GetComponent(typeof(QueueDownloader)) as QueueDownloader;
         _queueDownloader.SetDownloadFolder("");
         _proccessController = new ProcessController();

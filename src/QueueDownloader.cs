@@ -101,7 +101,7 @@ public class QueueDownloader : MonoBehaviour
                 _fileProgressBar.value = Mathf.Lerp(_fileProgressBar.value, _manager.GetCurrentProgress(), Time.deltaTime * 10);
                 if (!_manager.GetCancellationStatus() && !_manager.GetDownloadCompletionsStatus())
                 {
-                    UpdateProgressAnimation(_fileProgressBar, _fileGlintHandeler, _fileGlintAlphaC);
+                    UpdateProgressAnimation(_fileProgressBar, _fileGlintHandeler, ref _fileGlintAlphaC);
                 }
                 else
                 {
@@ -117,7 +117,7 @@ public class QueueDownloader : MonoBehaviour
         {
             if (_totalProgressBar != null && _totalGlintHandeler != null)
             {
-                UpdateProgressAnimation(_totalProgressBar, _totalGlintHandeler, _totalGlintAlphaC);
+                UpdateProgressAnimation(_totalProgressBar, _totalGlintHandeler, ref _totalGlintAlphaC);
             }
         }
 
@@ -222,11 +222,10 @@ public class QueueDownloader : MonoBehaviour
     {
         Debug.Log("Waiting for " + time + " seconds...");
         yield return new WaitForSeconds(time);
-        _isWaiting = false;
         _waitingFinished = true;
     }
 
-    private void UpdateProgressAnimation(Slider progressBar, Slider glint, Color color)
+    private void UpdateProgressAnimation(Slider progressBar, Slider glint, ref Color color)
     {
         glint.handleRect.GetComponent<Image>().color = color;
         if (glint.value < progressBar.value - 0.1)

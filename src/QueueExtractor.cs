@@ -77,7 +77,7 @@ public class QueueExtractor : MonoBehaviour
                 _fileProgressBar.value = Mathf.Lerp(_fileProgressBar.value, (int)_extractor.GetProgress(), Time.deltaTime * 10);
                 if (!_extractor.GetExtractCompletionsStatus())
                 {
-                    UpdateProgressAnimation(_fileProgressBar, _fileGlintHandeler, _fileGlintAlphaC);
+                    UpdateProgressAnimation(_fileProgressBar, _fileGlintHandeler, ref _fileGlintAlphaC);
                 }
                 else
                 {
@@ -93,7 +93,7 @@ public class QueueExtractor : MonoBehaviour
         {
             if (_totalProgressBar != null && _totalGlintHandeler != null)
             {
-                UpdateProgressAnimation(_totalProgressBar, _totalGlintHandeler, _totalGlintAlphaC);
+                UpdateProgressAnimation(_totalProgressBar, _totalGlintHandeler, ref _totalGlintAlphaC);
             }
         }
 
@@ -134,6 +134,7 @@ public class QueueExtractor : MonoBehaviour
             {
                 Debug.Log("QueueExtractor Exception");
                 Debug.Log(ex.ToString());
+                _queueStatus = QueueStatus.WaitingForFiles;
             }
 
         }
@@ -165,7 +166,7 @@ public class QueueExtractor : MonoBehaviour
         _extractor.CancelAsync();
     }
 
-    private void UpdateProgressAnimation(Slider progressBar, Slider glint, Color color)
+    private void UpdateProgressAnimation(Slider progressBar, Slider glint, ref Color color)
     {
         glint.handleRect.GetComponent<Image>().color = color;
         if (glint.value < progressBar.value - 0.1)

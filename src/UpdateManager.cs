@@ -92,6 +92,9 @@ public class UpdateManager : MonoBehaviour
             {
                 Debug.LogError("Failed to Extract:");
                 Debug.LogError(e.ToString());
+                _isPakStarted = _isCleanStarted = _isVersionSet = true;
+                UIManager.GetInstance().SetNoticeText(e.Message);
+                UIManager.GetInstance().ShowError();
             }
         }
 
@@ -107,6 +110,9 @@ public class UpdateManager : MonoBehaviour
             {
                 Debug.LogError("Failed to Open Paker:");
                 Debug.LogError(e.ToString());
+                _isCleanStarted = _isVersionSet = true;
+                UIManager.GetInstance().SetNoticeText(e.Message);
+                UIManager.GetInstance().ShowError();
             }
         }
 

@@ -89,6 +89,19 @@ public class JobTests : IClassFixture<UpdateServerFixture>
         }
     }
 
+    // Runs the start until it prints the line, then ends it.
+    private static string StartUntil(string line, string folder, params string[] args)
+    {
+        using (Process start = Dotnet("example.dll", folder, args))
+        {
+            string output = "";
+            for (string read = ""; read != null && read != line; read = start.StandardOutput.ReadLine()) output += read + "\n";
+            start.Kill();
+            start.WaitForExit();
+            return output;
+        }
+    }
+
     private static string Read(string folder, string file)
     {
         return File.ReadAllText(folder + file).Trim();
@@ -111,6 +124,7 @@ public class JobTests : IClassFixture<UpdateServerFixture>
         Assert.Equal("c.txt", Read(folder, "c.txt"));
         Assert.Equal(new[] { folder + "install/data1_DONE.zip", folder + "install/data2_DONE.zip" }, Directory.GetFiles(folder + "install").Order());
         Assert.Equal("1", Read(folder, "vhd3"));
+        Assert.Equal(2, output.Split("Download Completed, Trigger Verify With Delay").Length - 1);
         Assert.Contains("Detail0: Status: QueueFinished", output);
         Assert.Contains("Detail1: Step Progress 2/2", output);
         Assert.EndsWith("OnVersionMatch", output.Trim());
@@ -152,6 +166,13 @@ public class JobTests : IClassFixture<UpdateServerFixture>
         Assert.Equal("p1.txt", Read(folder, "p1.txt"));
         Assert.Equal("1002", Read(folder, "vhd1"));
         Assert.EndsWith("OnUpdateFinish", output.Trim());
+
+        folder = NewFolder();
+        output = StartUntil("ErrorWindow shown", folder, "update", _url);
+        Assert.Contains("Notice: An error occurred trying to start process", output);
+        Assert.DoesNotContain("OnUpdateFinish", output);
+        Assert.Equal("New", Read(folder, "vhd1"));
+        Assert.Equal(2, Directory.GetFiles(folder + "updates").Length);
     }
 
     [Theory]
