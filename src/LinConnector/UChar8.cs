@@ -74,19 +74,19 @@ namespace LinConnector
             return data;
         }
 
-        public char fromUByte8(byte byte_0) {
-            return (char) (((byte_0) & 0xFF));
+        public char fromUByte8(byte value) {
+            return (char) (((value) & 0xFF));
         }
 
         /// <summary>
         /// Example: 0x12345678 gives 0x78, 0x56, 0x34, 0x12.
         /// </summary>
-        public char[] fromULong32(long long_0) {
+        public char[] fromULong32(long value) {
             return new[] {
-                (char) ((long_0 & 0xFF)),
-                (char) (((long_0 >> 8) & 0xFF)),
-                (char) (((long_0 >> 16) & 0xFF)),
-                (char) (((long_0 >> 24) & 0xFF))
+                (char) ((value & 0xFF)),
+                (char) (((value >> 8) & 0xFF)),
+                (char) (((value >> 16) & 0xFF)),
+                (char) (((value >> 24) & 0xFF))
             };
         }
     }

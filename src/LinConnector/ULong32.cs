@@ -20,35 +20,35 @@ namespace LinConnector {
         }
 
         // convert from long
-        public long fromLong64(long long_0) {
+        public long fromLong64(long value) {
             // keep only the low word, sign-extended
-            long_0 = long_0 << 32;
+            value = value << 32;
             // The arithmetic shift fills bits 32-63 with copies of bit 31 before the mask clears
             // them.
-            long_0 = (long_0 >> 32);
+            value = (value >> 32);
             // convert to unsigned (low word)
-            long_0 = long_0 & 0xFFFFFFFFL;
-            return long_0;
+            value = value & 0xFFFFFFFFL;
+            return value;
         }
         //convert from int
-        public long fromInt32(int int_0) {
+        public long fromInt32(int value) {
             // Example: -1 becomes 0xFFFFFFFF (4294967295).
-            return (((long)int_0 << 32) >> 32) & 0xFFFFFFFFL;
+            return (((long)value << 32) >> 32) & 0xFFFFFFFFL;
         }
         // signed >>
-        private long method_0(long long_0, int int_0) {
-            return long_0 >> int_0;
+        private long signedShiftRight(long value, int bits) {
+            return value >> bits;
         }
 
         //add two ULong32 and return a new ULong32 with the value
-        public long method_1(long long_0, long long_1) {
+        public long add(long a, long b) {
             // Operands are cut to 32 bits, so sums wrap: 0xFFFFFFFF + 1 gives 0.
-            return this.fromInt32((int) long_0 + (int) long_1);
+            return this.fromInt32((int) a + (int) b);
         }
         //sub two ULong32 and return a new ULong32 with the value
-        public long method_2(long long_0, long long_1) {
+        public long sub(long a, long b) {
             // Differences wrap too: 0 - 1 gives 0xFFFFFFFF.
-            return this.fromInt32((int) long_0 - (int) long_1);
+            return this.fromInt32((int) a - (int) b);
         }
     }
 }
