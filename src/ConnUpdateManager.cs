@@ -21,7 +21,7 @@ public class ConnUpdateManager : MonoBehaviour
     public UnityEvent OnSelfUpdateStart;
 
     private QueueDownloader _queueDownloader;
-    private ProcessController _proccessController;
+    private ProcessController _processController;
 
     private FileDownload[] _updateQueue;
     private bool _isDownloadStarted = false;
@@ -46,7 +46,7 @@ public class ConnUpdateManager : MonoBehaviour
         _instance = this;
         _queueDownloader = gameObject.GetComponent(typeof(QueueDownloader)) as QueueDownloader;
         _queueDownloader.SetDownloadFolder("");
-        _proccessController = new ProcessController();
+        _processController = new ProcessController();
 
         //First do self update
         DoSelfUpdate();
@@ -74,11 +74,11 @@ public class ConnUpdateManager : MonoBehaviour
             //Check if exe exists, if it does run that
             if(System.IO.File.Exists(FilePathUtil.GetLocalFolder() + _selfUpdateExe))
             {
-                _proccessController.OpenProcess(FilePathUtil.GetLocalFolder() + _selfUpdateExe);
+                _processController.OpenProcess(FilePathUtil.GetLocalFolder() + _selfUpdateExe);
             }
             else
             {
-                _proccessController.OpenBatchProcess(FilePathUtil.GetLocalFolder() + _selfUpdateBat);
+                _processController.OpenBatchProcess(FilePathUtil.GetLocalFolder() + _selfUpdateBat);
             }
         }
         else

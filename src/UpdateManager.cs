@@ -41,7 +41,7 @@ public class UpdateManager : MonoBehaviour
 
     private QueueDownloader _queueDownloader;
     private QueueExtractor _queueExtractor;
-    private ProcessController _updatePaker;
+    private ProcessController _updatePacker;
     private bool _isDownloadStarted;
     private bool _isExtractStarted;
     private bool _isPakStarted;
@@ -66,7 +66,7 @@ public class UpdateManager : MonoBehaviour
             _queueExtractor = gameObject.GetComponent(typeof(QueueExtractor)) as QueueExtractor;
             _queueExtractor.ResetQueue();
 
-            _updatePaker = new ProcessController();
+            _updatePacker = new ProcessController();
         }
         catch (Exception e)
         {
@@ -104,7 +104,7 @@ public class UpdateManager : MonoBehaviour
             {
                 _isPakStarted = true;
                 Debug.Log("Finished Extracting All, Starting Packer");
-                _updatePaker.OpenProcess(FilePathUtil.GetLocalFolder() + "patchtool.exe");
+                _updatePacker.OpenProcess(FilePathUtil.GetLocalFolder() + "patchtool.exe");
             }
             catch (Exception e)
             {
@@ -116,7 +116,7 @@ public class UpdateManager : MonoBehaviour
             }
         }
 
-        if(!_isCleanStarted && _isPakStarted && !_updatePaker.IsOpen())
+        if(!_isCleanStarted && _isPakStarted && !_updatePacker.IsOpen())
         {
             try
             {
@@ -222,11 +222,11 @@ public class UpdateManager : MonoBehaviour
                         _updateQueue = new FileDownload[responseSplit.Length - 1];
 
                         //go through the response split for urls to download
-                        for (int loop1 = 1; loop1 < responseSplit.Length; loop1++)
+                        for (int i = 1; i < responseSplit.Length; i++)
                         {
-                            _updateQueue[loop1 - 1] = new FileDownload(responseSplit[loop1]);
-                            _updateQueue[loop1 - 1].SetFolder("updates");
-                            tempLatestVersion = _updateQueue[loop1 - 1].GetVersionName();
+                            _updateQueue[i - 1] = new FileDownload(responseSplit[i]);
+                            _updateQueue[i - 1].SetFolder("updates");
+                            tempLatestVersion = _updateQueue[i - 1].GetVersionName();
                         }
 
                         //start downloading the update
