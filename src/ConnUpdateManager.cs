@@ -92,10 +92,10 @@ public class ConnUpdateManager : MonoBehaviour
         WWWForm form = new WWWForm();
         form.AddField("vtype", "connector");
         form.AddField("version", VersionManager.GetInstance().GetConnVersion());
-        StartCoroutine(WaitForAuthRequest(form));
+        StartCoroutine(WaitForVersionCheck(form));
     }
 
-    IEnumerator WaitForAuthRequest(WWWForm form)
+    IEnumerator WaitForVersionCheck(WWWForm form)
     {
         using (UnityWebRequest www = UnityWebRequest.Post(_apiUpdateUrl, form))
         {

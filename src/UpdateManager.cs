@@ -178,11 +178,11 @@ public class UpdateManager : MonoBehaviour
         form.AddField("version", _currentVersion);
         
         //run an api request and wait for it to complete
-        StartCoroutine(WaitForAuthRequest(form));
+        StartCoroutine(WaitForVersionCheck(form));
     }
 
     // This request is to check for any new updates
-    private IEnumerator WaitForAuthRequest(WWWForm form)
+    private IEnumerator WaitForVersionCheck(WWWForm form)
     {
         using (UnityWebRequest request = UnityWebRequest.Post(_apiUpdateUrl, form))
         {
