@@ -89,8 +89,6 @@ public class VersionManager : MonoBehaviour
 
     private string ReadVersionFile(string path,string filename)
     {
-        string returnValue = "";
-
         // Open the file to read from.
         using (StreamReader fileIn = File.OpenText(path))
         {
@@ -100,7 +98,7 @@ public class VersionManager : MonoBehaviour
             //only return when filename matches
             if (readArray[0].Equals(filename, StringComparison.OrdinalIgnoreCase)) return readArray[1];
         }
-        return returnValue;
+        return "";
     }
 
     private void SetVersionFile(string path, string value)
